@@ -49,7 +49,7 @@ namespace Multifus.Launcher.Tests
                 Assert.Throws<CryptographicException>(() => PackageSecurity.Verify(altered, publicKey));
                 Assert.Throws<InvalidDataException>(() => PackageSecurity.Verify(Sign(key, Manifest("autre-produit", Checksum)), publicKey));
                 Assert.Throws<InvalidDataException>(() => PackageSecurity.Verify(Sign(key, Manifest("multifus-v2", "ABC")), publicKey));
-                Assert.Throws<InvalidDataException>(() => PackageSecurity.Verify(Sign(key, Manifest("multifus-v2", Checksum + new string(' ', 12000))), publicKey));
+                Assert.Throws<InvalidDataException>(() => PackageSecurity.Verify(Sign(key, Manifest("multifus-v2", Checksum) + new string(' ', 12000)), publicKey));
             }
         }
 
