@@ -103,7 +103,7 @@ internal sealed class LaunchWindow:Form
                     installed=latest;
                 }
             }
-            catch(Exception ex) when(ex is HttpRequestException||ex is IOException||ex is TaskCanceledException||ex is CryptographicException||ex is SerializationException||ex is FormatException)
+            catch(Exception ex) when(ex is HttpRequestException||ex is IOException||ex is InvalidDataException||ex is TaskCanceledException||ex is CryptographicException||ex is SerializationException||ex is FormatException)
             {
                 // The filters also catch TaskCanceledException from the 10-second manifest
                 // timeout; this line separates a user close (rethrown so the outer handler just
@@ -122,7 +122,7 @@ internal sealed class LaunchWindow:Form
         catch(Exception exception)
         {
             // The check avoids showing a dialog owned by a window that has already been disposed.
-            if(!IsDisposed)MessageBox.Show(this,exception.Message,"Multifus",MessageBoxButtons.OK,MessageBoxIcon.Asterisk);
+            if(!IsDisposed)MessageBox.Show(this,exception.Message,"Multifus",MessageBoxButtons.OK,MessageBoxIcon.Error);
             _finished=true;Close();
         }
     }
