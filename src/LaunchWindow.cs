@@ -66,7 +66,7 @@ internal sealed class LaunchWindow:Form
 
             try
             {
-                SignedDocument response0;
+                SignedDocument latestDocument;
                 using(var linked=CancellationTokenSource.CreateLinkedTokenSource(_cancel.Token))
                 {
                     // The linked source lets the manifest request give up after 10 seconds while a
@@ -86,11 +86,11 @@ internal sealed class LaunchWindow:Form
                                 if(buffer.Length+read>24000)throw new InvalidDataException("Manifeste trop volumineux.");
                                 buffer.Write(chunk,0,read);
                             }
-                            response0=PackageSecurity.Decode<SignedDocument>(buffer.ToArray());
+                            latestDocument=PackageSecurity.Decode<SignedDocument>(buffer.ToArray());
                         }
                     }
                 }
-                var latest=PackageSecurity.Verify(response0,publicKey);
+                var latest=PackageSecurity.Verify(latestDocument,publicKey);
                 // A newer build is installed only when its number is strictly greater, so a server
                 // release with an equal or lower build never replaces the installed copy.
                 if(installed==null||latest.Build>installed.Build)
@@ -99,7 +99,7 @@ internal sealed class LaunchWindow:Form
                     // current.json is rewritten only after the executable is in place and
                     // verified, so a failed or cancelled download leaves the previous signed
                     // manifest pointing at a build that still exists.
-                    AtomicWrite(currentFile,PackageSecurity.Encode(response0));
+                    AtomicWrite(currentFile,PackageSecurity.Encode(latestDocument));
                     installed=latest;
                 }
             }
