@@ -160,8 +160,7 @@ internal sealed class LaunchWindow:Form
                 }
             }
             _status.Text="Vérification de la mise à jour…";_percentage.Text="…";
-            var ok=await Task.Run(()=>PackageSecurity.FileMatches(temp,manifest));
-            if(!ok)throw new CryptographicException("Téléchargement incomplet ou altéré.");
+            if(!await Task.Run(()=>PackageSecurity.FileMatches(temp,manifest)))throw new CryptographicException("Téléchargement incomplet ou altéré.");
             // Cancellation is checked once more before the swap, so a close during verification
             // never moves files.
             _cancel.Token.ThrowIfCancellationRequested();
